@@ -1,0 +1,14 @@
+namespace Gurock.SmartInspect.Router
+{
+    public class HostFilter : Filter
+    {
+        #region Methods
+
+        protected override string GetValue(IClient client)
+        {
+            return client.HostName;
+        }
+
+        #endregion
+    }
+}
