@@ -1,0 +1,4 @@
+namespace Gurock.SmartInspect.Router
+{
+    public delegate void ClientEventHandler(object sender, ClientEventArgs args);
+}

@@ -1,0 +1,10 @@
+namespace Gurock.SmartInspect.Router
+{
+    public enum ClientNotifierState
+    {
+        Unstarted,
+        Running,
+        Stopping,
+        Stopped
+    }
+}

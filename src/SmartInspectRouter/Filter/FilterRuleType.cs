@@ -1,0 +1,8 @@
+namespace Gurock.SmartInspect.Router
+{
+    public enum FilterRuleType
+    {
+        Allow,
+        Deny
+    }
+}

@@ -1,0 +1,7 @@
+namespace Gurock.SmartInspect.Router
+{
+    public interface IFilter
+    {
+        bool Accepts(IClient client);
+    }
+}

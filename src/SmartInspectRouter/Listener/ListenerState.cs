@@ -1,0 +1,9 @@
+namespace Gurock.SmartInspect.Router
+{
+    public enum ListenerState
+    {
+        Stopped,
+        Started,
+        Stopping
+    }
+}
