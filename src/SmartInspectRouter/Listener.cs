@@ -157,8 +157,8 @@ namespace Gurock.SmartInspect.Router
 
         protected void Accept(ClientNotifier notifier)
         {
-            notifier.Start();
             AddNotifier(notifier);
+            notifier.Start();
         }
 
         private void AddNotifier(ClientNotifier notifier)

@@ -120,7 +120,15 @@ namespace Gurock.SmartInspect.Router
 
                 if (!stopped)
                 {
-                    BeginAccept(listener);
+                    try
+                    {
+                        BeginAccept(listener);
+                    }
+                    // Stopped while this connection was accepted
+                    catch (ObjectDisposedException)
+                    {
+                        SetStopped();
+                    }
                 }
             }
 
