@@ -28,11 +28,54 @@ namespace Gurock.SmartInspect.Router.Tests
             }
             File.WriteAllText(Path.Combine(app, "SmartInspectRouter.xml"), config);
 
-            var info = new ProcessStartInfo("mono-service",
+            return Start("mono-service",
                 "--no-daemon -l:" + m_Dir + "/lock -d:" + m_Dir + " " + app + "/SmartInspectRouter.exe");
+        }
+
+        private Process Start(string program, string arguments)
+        {
+            var info = new ProcessStartInfo(program, arguments);
             info.UseShellExecute = false;
             info.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(m_Dir, "config");
+            info.EnvironmentVariables["SCM_DATABASE"] = ServiceDatabase;
             return Process.Start(info);
+        }
+
+        private string ServiceDatabase
+        {
+            get { return Path.Combine(m_Dir, "services.txt"); }
+        }
+
+        /// <summary>Runs SmartInspectRouter.exe with one argument, as a user installs the service.</summary>
+        private void RunRouter(string argument)
+        {
+            Process router = Start("mono", "\"" + Application.Path + "\" " + argument);
+            Assert.True(router.WaitForExit(20000));
+        }
+
+        [Fact]
+        public void InstallAndUninstallRegisterTheService()
+        {
+            RunRouter("/install");
+            Assert.Equal(new[] { "SmartInspectRouter\tSmartInspect Router\t" + Application.Path + "\tLocalSystem" },
+                File.ReadAllLines(ServiceDatabase));
+
+            RunRouter("/uninstall");
+            Assert.Empty(File.ReadAllLines(ServiceDatabase));
+        }
+
+        [Fact]
+        public void InstallingTwiceOrUninstallingAMissingServiceIsLogged()
+        {
+            RunRouter("/uninstall");
+            RunRouter("/install");
+            RunRouter("/install");
+
+            string[] errors = File.ReadAllLines(Path.Combine(AppData, "SmartInspectRouter.txt"));
+            Assert.Equal(2, errors.Length);
+            Assert.EndsWith("Service: Win32Exception: Service does not exist", errors[0]);
+            Assert.EndsWith("Service: Win32Exception: Service exists", errors[1]);
+            Assert.Single(File.ReadAllLines(ServiceDatabase));
         }
 
         [Fact]
