@@ -156,6 +156,23 @@ namespace Gurock.SmartInspect.Router.Tests
         }
 
         [Fact]
+        public void RouterWithoutListenersOrRoutesStopsAndStartsAgain()
+        {
+            var withoutListeners = new Router();
+            withoutListeners.AddRoute(new Route("file(filename=\"" + Path.Combine(TempDir(), "none.sil") + "\")"));
+            var withoutRoutes = new Router();
+            withoutRoutes.AddListener(new TcpListener(IPAddress.Loopback, FreePort()));
+            foreach (Router router in new[] { withoutListeners, withoutRoutes })
+            {
+                router.Start();
+                router.Stop();
+                Assert.Equal(RouterState.Stopped, router.State);
+                router.Start();
+                router.Stop();
+            }
+        }
+
+        [Fact]
         public void RouterLogsWhatItDoesAndItsErrorsApart()
         {
             string missing = Path.Combine(TempDir(), "missing", "out.sil");

@@ -164,8 +164,8 @@ namespace Gurock.SmartInspect.Router
                 if (m_State == RouterState.Started) {
                     m_State = RouterState.Stopping;
 
-                    listeners = new List<IListener> (m_Listeners);
-                    routes = new List<IRoute> (m_Routes);
+                    listeners = m_Listeners != null ? new List<IListener> (m_Listeners) : new List<IListener> ();
+                    routes = m_Routes != null ? new List<IRoute> (m_Routes) : new List<IRoute> ();
                 }
             }
 
