@@ -59,17 +59,17 @@ namespace Gurock.SmartInspect.Router
             {
                 if (this.m_Filter == null || this.m_Filter.Accepts(client))
                 {
-                    string str = this.ExpandTriggers(client);
-                    Gateway value;
-                    if (!this.m_TriggersTable.TryGetValue(str, out value))
+                    string key = this.ExpandTriggers(client);
+                    Gateway gateway;
+                    if (!this.m_TriggersTable.TryGetValue(key, out gateway))
                     {
-                        value = this.CreateGateway(client);
-                        value.OnError += this.HandleError;
-                        this.m_Gateways.Add(value);
-                        this.m_TriggersTable[str] = value;
+                        gateway = this.CreateGateway(client);
+                        gateway.OnError += this.HandleError;
+                        this.m_Gateways.Add(gateway);
+                        this.m_TriggersTable[key] = gateway;
                     }
-                    ++value.Clients;
-                    this.m_ClientTable[client] = value;
+                    ++gateway.Clients;
+                    this.m_ClientTable[client] = gateway;
                 }
                 else
                 {
@@ -131,24 +131,22 @@ namespace Gurock.SmartInspect.Router
         {
             Logging.Route.EnterMethod(this, "RemoveClient");
             Gateway gateway = null;
-            bool flag = false;
+            bool unused = false;
             lock (this.m_Lock)
             {
                 this.m_ClientTable.TryGetValue(client, out gateway);
                 if (gateway != null)
                 {
                     this.m_ClientTable.Remove(client);
-                    int clients = gateway.Clients - 1;
-                    gateway.Clients = clients;
-                    if (clients == 0)
+                    if (--gateway.Clients == 0)
                     {
-                        flag = true;
+                        unused = true;
                         this.m_Gateways.Remove(gateway);
                         this.m_TriggersTable.Remove(this.ExpandTriggers(client));
                     }
                 }
             }
-            if (gateway != null & flag)
+            if (unused)
                 gateway.Dispose();
             Logging.Route.LeaveMethod(this, "RemoveClient");
         }
@@ -156,13 +154,13 @@ namespace Gurock.SmartInspect.Router
         public void Reset()
         {
             Logging.Route.EnterMethod(this, "Reset");
-            List<Gateway> list;
+            List<Gateway> gateways;
             lock (this.m_Lock)
             {
-                list = new List<Gateway>(this.m_Gateways);
+                gateways = new List<Gateway>(this.m_Gateways);
                 this.Clear();
             }
-            list.ForEach(g => g.Dispose());
+            gateways.ForEach(g => g.Dispose());
             Logging.Route.LeaveMethod(this, "Reset");
         }
 
