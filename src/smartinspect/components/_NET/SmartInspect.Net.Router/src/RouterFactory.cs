@@ -1,3 +1,4 @@
+using System.IO.Pipes;
 using System.Net;
 using Gurock.SmartInspect.Router.Configuration;
 
@@ -80,7 +81,7 @@ namespace Gurock.SmartInspect.Router
 
                     if (pipe != null)
                     {
-                        router.AddListener(new PipeListener(pipe.pipename, -1));
+                        router.AddListener(new PipeListener(pipe.pipename, NamedPipeServerStream.MaxAllowedServerInstances));
                         continue;
                     }
                 }
@@ -95,14 +96,14 @@ namespace Gurock.SmartInspect.Router
 
             foreach (var route in routes)
             {
-                Route route2 = new Route (route.connections);
-                router.AddRoute (route2);
+                Route newRoute = new Route (route.connections);
+                router.AddRoute (newRoute);
 
                 if (route.triggers != null)
                 {
                     if (route.triggers.Items != null)
                     {
-                        ApplyTriggers (route2, route.triggers);
+                        ApplyTriggers (newRoute, route.triggers);
                     }
                 }
 
@@ -110,7 +111,7 @@ namespace Gurock.SmartInspect.Router
                 {
                     if (route.filters.Items != null)
                     {
-                        ApplyFilters (route2, route.filters);
+                        ApplyFilters (newRoute, route.filters);
                     }
                 }
             }
@@ -124,27 +125,27 @@ namespace Gurock.SmartInspect.Router
 
             foreach (var trigger in triggers.Items)
             {
-                ITrigger trigger2 = null;
+                ITrigger newTrigger = null;
 
                 if (trigger is triggerapp)
                 {
                     Logging.Config.LogMessage ("Application trigger");
-                    trigger2 = new ApplicationTrigger ();
+                    newTrigger = new ApplicationTrigger ();
                 }
                 else if (trigger is triggerconn)
                 {
                     Logging.Config.LogMessage ("Connection trigger");
-                    trigger2 = new ConnectionTrigger ();
+                    newTrigger = new ConnectionTrigger ();
                 }
                 else if (trigger is triggerhost)
                 {
                     Logging.Config.LogMessage ("Host trigger");
-                    trigger2 = new HostTrigger ();
+                    newTrigger = new HostTrigger ();
                 }
 
-                if (trigger2 != null)
+                if (newTrigger != null)
                 {
-                    route.AddTrigger (trigger2);
+                    route.AddTrigger (newTrigger);
                 }
             }
 
@@ -157,27 +158,27 @@ namespace Gurock.SmartInspect.Router
 
             foreach (var filter in filters.Items)
             {
-                Filter filter2 = null;
+                Filter newFilter = null;
 
                 if (filter is filterapp)
                 {
                     Logging.Config.LogMessage("Application filter");
-                    filter2 = new ApplicationFilter ();
+                    newFilter = new ApplicationFilter ();
                 }
                 else if (filter is filterhost)
                 {
                     Logging.Config.LogMessage("Host filter");
-                    filter2 = new HostFilter ();
+                    newFilter = new HostFilter ();
                 }
 
-                if (filter2 != null)
+                if (newFilter != null)
                 {
                     if (filter.Items != null)
                     {
-                        ApplyFilterRules (filter2, filter.Items);
+                        ApplyFilterRules (newFilter, filter.Items);
                     }
 
-                    route.AddFilter (filter2);
+                    route.AddFilter (newFilter);
                 }
             }
 
@@ -190,24 +191,24 @@ namespace Gurock.SmartInspect.Router
 
             foreach (var rule in rules)
             {
-                IFilterRule rule2 = null;
+                IFilterRule newRule = null;
 
                 if (rule is filterallow)
                 {
                     Logging.Config.LogMessage("Rule (type=allow)");
                     Logging.Config.LogString("allow", rule.value);
-                    rule2 = new FilterRule (FilterRuleType.Allow, rule.value);
+                    newRule = new FilterRule (FilterRuleType.Allow, rule.value);
                 }
                 else if (rule is filterdeny)
                 {
                     Logging.Config.LogMessage ("Rule (type=deny)");
                     Logging.Config.LogString ("deny", rule.value);
-                    rule2 = new FilterRule (FilterRuleType.Deny, rule.value);
+                    newRule = new FilterRule (FilterRuleType.Deny, rule.value);
                 }
 
-                if (rule2 != null)
+                if (newRule != null)
                 {
-                    filter.Rules.Add (rule2);
+                    filter.Rules.Add (newRule);
                 }
             }
 
