@@ -114,7 +114,7 @@ namespace Gurock.SmartInspect.Router
             NamedPipeServerStream stream = result.AsyncState as NamedPipeServerStream;
             if (stream != null)
             {
-                bool accepted = false;
+                bool stopped = false;
                 try
                 {
                     stream.EndWaitForConnection(result);
@@ -123,14 +123,14 @@ namespace Gurock.SmartInspect.Router
                 catch (ObjectDisposedException)
                 {
                     SetStopped();
-                    accepted = true;
+                    stopped = true;
                 }
                 catch (Exception error)
                 {
                     DoError(error);
                 }
 
-                if (!accepted)
+                if (!stopped)
                 {
                     Exception error = null;
 
@@ -141,10 +141,10 @@ namespace Gurock.SmartInspect.Router
                         {
                             ImplStart();
                         }
-                        catch (Exception start_error)
+                        catch (Exception startError)
                         {
                             m_Stream = null;
-                            error = start_error;
+                            error = startError;
                         }
                     }
                     finally
