@@ -112,8 +112,7 @@ namespace Gurock.SmartInspect.Router
             {
                 try
                 {
-                    Protocol protocol = m_Protocols[i];
-                    action(protocol);
+                    action(m_Protocols[i]);
                 }
                 catch (ProtocolException error)
                 {

@@ -44,9 +44,6 @@ namespace Gurock.SmartInspect.Router
 
         private static string GetConnections()
         {
-            string filename = System.IO.Path.GetFileName(Application.Path);
-            string path = ApplicationData.Path;
-
             ConnectionsBuilder builder = new ConnectionsBuilder();
             builder.BeginProtocol("file");
             builder.AddOption("filename", ApplicationData.Log);

@@ -171,7 +171,7 @@ namespace Gurock.SmartInspect.Router
             EventHandler handler = OnDisconnect;
             if (handler != null)
             {
-                OnDisconnect(this, null);
+                handler(this, null);
             }
             Logging.Notifier.LeaveMethod(this, "DoDisconnect");
         }
